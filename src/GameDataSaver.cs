@@ -537,6 +537,11 @@ public class GameDataSaver : MonoBehaviour {
 			GetAllComponents();
 		}
 
+		if (members == null) {
+			//nothing configured, so Save wrote nothing for this object
+			return;
+		}
+
 		SortMemberList();
 
 		//default save path handling
