@@ -173,24 +173,23 @@ public class SaveGameTests
         stats.Health = 0;
         master.Load("p", 0);
 
-        Stats saved = stats;
-        Assert.Equal(3, saved.i); Assert.Equal(1.5f, saved.f); Assert.True(saved.b); Assert.Equal("hi", saved.s);
-        Assert.Equal(Mood.Angry, saved.mood); Assert.Equal(new Color(1f, 0.5f, 0f, 1f), saved.color);
-        Assert.Equal(new Vector2(1f, 2f), saved.v2); Assert.Equal(new Vector3(1f, 2f, 3f), saved.v3);
-        Assert.Equal(new Quaternion(0f, 1f, 0f, 0f), saved.q); Assert.Equal(new int[] { 1, 2 }, saved.ia);
-        Assert.Equal(new float[] { 0.5f, 2f }, saved.fa); Assert.Equal(new bool[] { true, false }, saved.ba);
-        Assert.Equal(new string[] { "a", "b c" }, saved.sa);
-        Assert.Equal(new Color[] { Color.white, new Color(0f, 0f, 0f, 0.5f) }, saved.ca);
-        Assert.Equal(new Vector2[] { new Vector2(3f, 4f) }, saved.v2a);
-        Assert.Equal(new Vector3[] { Vector3.zero, new Vector3(5f, 6f, 7f) }, saved.v3a);
-        Assert.Equal(new Quaternion[] { Quaternion.identity }, saved.qa);
-        Assert.Equal(12, saved.loadout.ammo); Assert.Equal("bow", saved.loadout.weapon);
-        Assert.Equal(new float[] { 1f, 2f }, saved.loadout.weights);
-        Assert.Equal(80, saved.Health);
+        Assert.Equal(3, stats.i); Assert.Equal(1.5f, stats.f); Assert.True(stats.b); Assert.Equal("hi", stats.s);
+        Assert.Equal(Mood.Angry, stats.mood); Assert.Equal(new Color(1f, 0.5f, 0f, 1f), stats.color);
+        Assert.Equal(new Vector2(1f, 2f), stats.v2); Assert.Equal(new Vector3(1f, 2f, 3f), stats.v3);
+        Assert.Equal(new Quaternion(0f, 1f, 0f, 0f), stats.q); Assert.Equal(new int[] { 1, 2 }, stats.ia);
+        Assert.Equal(new float[] { 0.5f, 2f }, stats.fa); Assert.Equal(new bool[] { true, false }, stats.ba);
+        Assert.Equal(new string[] { "a", "b c" }, stats.sa);
+        Assert.Equal(new Color[] { Color.white, new Color(0f, 0f, 0f, 0.5f) }, stats.ca);
+        Assert.Equal(new Vector2[] { new Vector2(3f, 4f) }, stats.v2a);
+        Assert.Equal(new Vector3[] { Vector3.zero, new Vector3(5f, 6f, 7f) }, stats.v3a);
+        Assert.Equal(new Quaternion[] { Quaternion.identity }, stats.qa);
+        Assert.Equal(12, stats.loadout.ammo); Assert.Equal("bow", stats.loadout.weapon);
+        Assert.Equal(new float[] { 1f, 2f }, stats.loadout.weights);
+        Assert.Equal(80, stats.Health);
 
-        saved.i = 9;
+        stats.i = 9;
         master.Load("p", 1);
-        Assert.Equal(9, saved.i);
+        Assert.Equal(9, stats.i);
     }
 
     [Fact]
