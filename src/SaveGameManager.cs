@@ -154,7 +154,7 @@ public class SaveGameManager : MonoBehaviour
             if (saver != null) { live.Add(saver); }
         }
         saveObjects = live;
-        return (ArrayList) live.Clone();
+        return saveObjects;
     }
 
     public EZReferenceID GetGOEZRef(GameObject go)
