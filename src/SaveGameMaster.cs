@@ -55,6 +55,9 @@ public class SaveGameMaster : MonoBehaviour
 		if (s_Instance != null)
         {
 			Debug.LogError("You can only have one instance of this singleton object in existence.");
+			// The master kept from an earlier load stays; this one goes before it is kept too.
+			Destroy(this);
+			return;
         }
         else
         {
@@ -85,8 +88,8 @@ public class SaveGameMaster : MonoBehaviour
     {
         if (autoSaveOnExit && SaveGameManager.Exists())
         {
-            // Uses the cached profile from the last SetActiveProfile or GetActiveProfile call.
-            Save(saveGameProfile, autoSaveSlot, "Autosave");
+            // Reads the active profile from PlayerPrefs, so it holds after a restart as well.
+            Save(GetActiveProfile(), autoSaveSlot, "Autosave");
         }
     }
 
@@ -673,8 +676,7 @@ public class SaveGameMaster : MonoBehaviour
 
     public static string GetActiveProfile()
     {
-        // Reading also overwrites the cached profile that autosave uses. "*none*" is returned when
-        // none was set.
+        // Reading also overwrites the cached profile. "*none*" is returned when none was set.
         saveGameProfile = PlayerPrefs.GetString("ActiveProfile", "*none*");
         return saveGameProfile;
     }

@@ -385,7 +385,9 @@ public class SaveGameTests
         Application.RunFrame();
         master.autoSaveOnExit = true;
         master.autoSaveSlot = 4;
-        SaveGameMaster.SetActiveProfile("p");
+        // As after a restart: the store holds the last run's profile, the cache is still empty.
+        SaveGameMaster.SetActiveProfile("");
+        PlayerPrefs.SetString("ActiveProfile", "p");
         stats.i = 11;
 
         Application.Quit();

@@ -84,9 +84,17 @@ namespace UnityEngine
             go.m_Kept = true;
         }
 
-        // Takes the object and its children out of the scene at once.
+        // Takes the object and its children out of the scene at once; a component alone leaves
+        // its GameObject.
         public static void Destroy(Object obj)
         {
+            Component c = obj as Component;
+            if ((object)c != null)
+            {
+                c.m_Destroyed = true;
+                c.gameObject.m_Components.Remove(c);
+                return;
+            }
             GameObject go = (GameObject)obj;
             if (go.transform.parent != null) go.transform.parent.m_Children.Remove(go.transform);
             DestroyTree(go);
