@@ -404,13 +404,13 @@ public class GameDataSaver : MonoBehaviour {
 
 	#region save
 	/// <summary>
-	/// objID forms part of the key only for the SAVEGAME tier. PROFILE keys depend on saveName and
+	/// objID forms part of the key only for the SAVEGAME tier. PROFILE keys depend on profile and
 	/// tierKey, and GLOBAL keys on tierKey alone, so every object that shares a tierKey writes to
-	/// the same keys. Example: saveName "slot", saveNum 2, objID "7" gives keyBase "slot.2.7.". The
-	/// second saved field of the first component then goes to "slot.2.7.0.f1", and child 0 of this
+	/// the same keys. Example: profile "bob", saveNum 2, objID "7" gives keyBase "bob.2.7.". The
+	/// second saved field of the first component then goes to "bob.2.7.0.f1", and child 0 of this
 	/// object is saved under objID "7_0".
 	/// </summary>
-	public void Save(string saveName, int saveNum, string objID)
+	public void Save(string profile, int saveNum, string objID)
 	{
 		if (allComponents == null) {
 			GetAllComponents();
@@ -430,11 +430,11 @@ public class GameDataSaver : MonoBehaviour {
 		//default save path handling
 		switch (saveTier) {
 		case SaveGameMaster.SAVE_TIER.SAVEGAME: 
-			keyBase = saveName + "." + saveNum + "." + objID + ".";
+			keyBase = profile + "." + saveNum + "." + objID + ".";
 			break;
 		case SaveGameMaster.SAVE_TIER.PROFILE: 
-			keyBase = saveName + "." + tierKey +  ".";
-			SaveGameMaster.SetProfileTierKeyEntry(saveName, tierKey);
+			keyBase = profile + "." + tierKey +  ".";
+			SaveGameMaster.SetProfileTierKeyEntry(profile, tierKey);
 			break;
 		case SaveGameMaster.SAVE_TIER.GLOBAL: 
 			keyBase = "^global." + tierKey +  ".";
@@ -520,7 +520,7 @@ public class GameDataSaver : MonoBehaviour {
 
 		//save children
 		for (int i = 0; i < children.Count; i++) {
-			((GameDataSaver)children[i]).Save(saveName, saveNum, objID + "_" + i);
+			((GameDataSaver)children[i]).Save(profile, saveNum, objID + "_" + i);
 		}
 	}
 	#endregion
@@ -531,7 +531,7 @@ public class GameDataSaver : MonoBehaviour {
 	/// This must build exactly the same keys as Save: same tier switch, same sort, and same i/j
 	/// indices. It only reads, so profile and global key entries are not registered here.
 	/// </summary>
-	public void Load(string saveName, int saveNum, string objID)
+	public void Load(string profile, int saveNum, string objID)
 	{
 		if (allComponents == null) {
 			GetAllComponents();
@@ -547,10 +547,10 @@ public class GameDataSaver : MonoBehaviour {
 		//default save path handling
 		switch (saveTier) {
 		case SaveGameMaster.SAVE_TIER.SAVEGAME:
-			keyBase = saveName + "." + saveNum + "." + objID + ".";
+			keyBase = profile + "." + saveNum + "." + objID + ".";
 			break;
 		case SaveGameMaster.SAVE_TIER.PROFILE:
-			keyBase = saveName + "." + tierKey +  ".";
+			keyBase = profile + "." + tierKey +  ".";
 			break;
 		case SaveGameMaster.SAVE_TIER.GLOBAL:
 			keyBase = "^global." + tierKey +  ".";
@@ -627,7 +627,7 @@ public class GameDataSaver : MonoBehaviour {
 
 		//load children
 		for (int i = 0; i < children.Count; i++) {
-			((GameDataSaver)children[i]).Load(saveName, saveNum, objID + "_" + i);
+			((GameDataSaver)children[i]).Load(profile, saveNum, objID + "_" + i);
 		}
 	}
 	#endregion
