@@ -819,7 +819,7 @@ public class GameDataSaver : MonoBehaviour {
 	{
 		// A single bool is stored as the int 1 or 0. Bool arrays are instead stored as
 		// "True"/"False" text.
-		PlayerPrefs.SetInt(k, b ? (int)1 : (int)0);
+		PlayerPrefs.SetInt(k, b ? 1 : 0);
 	}
 	
 	protected static void WriteColor(string k, Color c)
@@ -1203,7 +1203,7 @@ public class GameDataSaver : MonoBehaviour {
 
 		// The container is whichever member is currently being loaded. This is why Load clears
 		// field before it handles properties.
-		object refContainer = ((@field != null) ? (object)field : prop);	//cast probably not needed
+		object refContainer = (field != null) ? field : prop;
 
 		SaveGameManager.instance.AddEZRefArray(refContainer, strAry, componentRef);
 	
@@ -1215,7 +1215,7 @@ public class GameDataSaver : MonoBehaviour {
 		string[] strAry = PlayerPrefs.GetString(k).Split(strSeparator);
 		UnityEngine.GameObject[] a = new GameObject[strAry.Length];
 
-		object refContainer = ((@field != null) ? (object)field : prop);	//cast probably not needed
+		object refContainer = (field != null) ? field : prop;
 		
 		SaveGameManager.instance.AddEZRefArray(refContainer, strAry, componentRef);
 		
