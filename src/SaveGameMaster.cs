@@ -346,9 +346,9 @@ public class SaveGameMaster : MonoBehaviour
 	{
         // get rid of SavedGame data
 		string saveKey = profile + "." + saveNum + ".";
-        bool foundKey1 = false;
-        bool foundKey2 = false;
-        bool foundKey3 = false;
+        bool foundFixedKeys = false;
+        bool foundDynamicKeys = false;
+        bool foundNamedKeys = false;
 
         // basic save game settings
         PlayerPrefs.DeleteKey(saveKey + "keyExists" );
@@ -357,13 +357,13 @@ public class SaveGameMaster : MonoBehaviour
         PlayerPrefs.DeleteKey(saveKey + "sceneName" );
         PlayerPrefs.DeleteKey(saveKey + "sceneNum"  );
 
-		foundKey1 = DeleteAllObjectSaveKeys(saveKey);   // fixed game objects
-		foundKey2 = DeleteAllObjectSaveKeys(saveKey + "dyn");  // dynamic game objects
-        foundKey3 = ClearNamedKeys(saveKey);
+		foundFixedKeys = DeleteAllObjectSaveKeys(saveKey);   // fixed game objects
+		foundDynamicKeys = DeleteAllObjectSaveKeys(saveKey + "dyn");  // dynamic game objects
+        foundNamedKeys = ClearNamedKeys(saveKey);
         
         // The result ignores the five basic keys and is true only if object or named data was
         // found.
-        return (foundKey1 || foundKey2) ? true : foundKey3;
+        return foundFixedKeys || foundDynamicKeys || foundNamedKeys;
 	}
 
     public static bool CreateProfile(string profile)
@@ -532,8 +532,7 @@ public class SaveGameMaster : MonoBehaviour
     public static int GetProfileCount()
     {
         // Equals the count only because the profile list is kept without gaps.
-        int next = GetNextProfileSlot();
-        return next;
+        return GetNextProfileSlot();
      }
      public static int GetNextProfileSlot()
      {
